@@ -1,0 +1,8 @@
+namespace TORTEZA.FileSystemItems
+{
+    public class FileID
+    {
+        public long FileNodeNumber { get; set; }
+        public FolderID ParentFolderID { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace TORTEZA.FileSystemItems
+{
+    public enum FileSystemType
+    {
+        NTFS,
+        FAT32
+    }
+}

@@ -1,0 +1,10 @@
+namespace TORTEZA.FileSystemItems
+{
+    public enum SearchFilterType
+    {
+        SearchByTitle,
+        SearchByCreated,
+        SearchByLastAccessed,
+        SearchByModified
+    }
+}
