@@ -1181,7 +1181,7 @@ namespace StorageDAL
                 }
                 else if (SearchFilterType.SearchByLastAccessed == p_ObjSearch.FilterType)
                 {
-                    strTextToSearch = p_ObjSearch.TextToSearch;
+                    strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
                     searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND LastAccess >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND LastAccess < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%'";
                 }
                 else if (SearchFilterType.SearchByModified == p_ObjSearch.FilterType)
