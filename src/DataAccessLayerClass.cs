@@ -91,6 +91,7 @@ namespace StorageDAL
             m_isDataBaseExists = File.Exists(sDatabaseFilePath);
             _lstInsertQuery = new List<string>();
             _lstUpdateQuery = new List<string>();
+            _sqliteConnectionInstance?.Dispose();
             _sqliteConnectionInstance = new SQLiteConnection(GetDatabaseConnectionString(sDatabaseFilePath));
             if (true != m_isDataBaseExists)
             {
@@ -116,6 +117,7 @@ namespace StorageDAL
             try
             {
                 string sDatabaseFilePath = GetDataBaseFileName(p_currentPartitionID, p_ScanType);
+                _sqliteConnectionInstance?.Dispose();
                 _sqliteConnectionInstance = new SQLiteConnection(GetDatabaseConnectionString(sDatabaseFilePath));
                 if (ConnectionState.Open != _sqliteConnectionInstance.State)
                     _sqliteConnectionInstance.Open();
@@ -176,7 +178,7 @@ namespace StorageDAL
             }
             else if (instance is SysFolder)
             {
-                insertString = GetQueryForInsertSysFolderTable(instance as SysFolder);
+                insertString = "DELETE from SysFolder where FolderNodeNumber = " + (instance as SysFolder).FolderID.FolderNodeNumber + " and Name = '" + (instance as SysFolder).Name?.Replace("'", "") + "'";
             }
            
             _lstInsertQuery.Add(insertString);
@@ -191,8 +193,8 @@ namespace StorageDAL
         /// Runs every statement in p_objList inside one transaction on the shared connection.
         /// Returns true only when Commit is reached. A statement that fails with "database is
         /// locked" or "unable to open database file" returns false at once, without a commit. Any
-        /// other failing statement is skipped and the rest still run, so a commit can hold a
-        /// partial batch. The connection is closed afterwards in every case.
+        /// other failing statement is logged and skipped, and the rest still run, so a commit can
+        /// hold a partial batch. The connection is closed afterwards in every case.
         /// </summary>
         private bool Run_TransAction(List<string> p_objList)
         {
@@ -229,11 +231,14 @@ namespace StorageDAL
                     catch (Exception ex)
                     {
                         // This is an exact, case-sensitive match on the message text. Any other
-                        // wording counts as an ordinary failed statement and the loop continues.
+                        // wording counts as an ordinary failed statement: it is logged and the loop
+                        // continues.
                         if ((ex.Message.Equals("database is locked")) || (ex.Message.Equals("unable to open database file")))
                         {
                             return isTransactionComplete;
                         }
+                        Logger.Error(ex.StackTrace);
+                        Logger.Error(ex.Message);
                     }
                 }
                 objTransaction.Commit();
@@ -609,8 +614,8 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdSelect.Dispose();
-                sda.Dispose();
+                cmdSelect?.Dispose();
+                sda?.Dispose();
             }
             return dsReturn;
         }
@@ -646,8 +651,8 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdSelect.Dispose();
-                sda.Dispose();
+                cmdSelect?.Dispose();
+                sda?.Dispose();
             }
             return dsReturn;
         }
@@ -684,8 +689,8 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdSelect.Dispose();
-                sda.Dispose();
+                cmdSelect?.Dispose();
+                sda?.Dispose();
             }
             return dsReturn;
         }
@@ -718,8 +723,8 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdSelect.Dispose();
-                sda.Dispose();
+                cmdSelect?.Dispose();
+                sda?.Dispose();
             }
             return dsReturn;
         }
@@ -754,8 +759,8 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdSelect.Dispose();
-                sda.Dispose();
+                cmdSelect?.Dispose();
+                sda?.Dispose();
             }
             return dsReturn;
         }
@@ -788,7 +793,7 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdCount.Dispose();
+                cmdCount?.Dispose();
                
             }
             return iItemCount;
@@ -826,8 +831,8 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdSelect.Dispose();
-                sda.Dispose();
+                cmdSelect?.Dispose();
+                sda?.Dispose();
             }
             return dsReturn;
         }
@@ -862,8 +867,8 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdSelect.Dispose();
-                sda.Dispose();
+                cmdSelect?.Dispose();
+                sda?.Dispose();
             }
             return dsReturn;
         }
@@ -895,8 +900,8 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdSelect.Dispose();
-                sda.Dispose();
+                cmdSelect?.Dispose();
+                sda?.Dispose();
             }
             return dsReturn;
         }
@@ -928,8 +933,8 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdSelect.Dispose();
-                sda.Dispose();
+                cmdSelect?.Dispose();
+                sda?.Dispose();
             }
             return dsReturn;
         }
@@ -953,6 +958,7 @@ namespace StorageDAL
                 if (p_FolderID == -100)
                 {
                     Run_TransAction(_lstUpdateQuery);
+                    _lstUpdateQuery.Clear();
                 }
 
             }
@@ -980,6 +986,7 @@ namespace StorageDAL
                 if (p_FolderID == -100)
                 {
                     Run_TransAction(_lstUpdateQuery);
+                    _lstUpdateQuery.Clear();
                 }
 
             }
@@ -1022,8 +1029,8 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdSelect.Dispose();
-                sda.Dispose();
+                cmdSelect?.Dispose();
+                sda?.Dispose();
             }
             return dsReturn;
         }
@@ -1091,8 +1098,8 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdSelect.Dispose();
-                sda.Dispose();
+                cmdSelect?.Dispose();
+                sda?.Dispose();
             }
             return dsReturn;
         }
@@ -1147,8 +1154,8 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdSelect.Dispose();
-                sda.Dispose();
+                cmdSelect?.Dispose();
+                sda?.Dispose();
             }
             return dsReturn;
         }
@@ -1205,8 +1212,8 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdSelect.Dispose();
-                sda.Dispose();
+                cmdSelect?.Dispose();
+                sda?.Dispose();
             }
             return dsReturn;
         }
@@ -1289,7 +1296,7 @@ namespace StorageDAL
             {
                 if (ConnectionState.Open == objConnection.State)
                     objConnection.Close();
-                cmdCount.Dispose();
+                cmdCount?.Dispose();
 
             }
             return iItemCount;

@@ -125,6 +125,13 @@ namespace StorageDAL.Tests
 
             Assert.Empty(_dal.getFileFromDataBase(new FileID { FileNodeNumber = 21 }).Tables[0].Rows);
             Assert.Single(_dal.getFileFromDataBase(new FileID { FileNodeNumber = 22 }).Tables[0].Rows);
+
+            _dal.Insert(_docs, null);
+            _dal.Insert(_music, null);
+            _dal.commitTransaction();
+            _dal.Delete(_docs, null);
+            _dal.commitTransaction();
+            Assert.Equal("Music", Assert.Single(_dal.getAllFoldersFromDatabase().Tables[0].Rows.Cast<DataRow>())["Name"]);
         }
 
         [Fact]
@@ -168,6 +175,13 @@ namespace StorageDAL.Tests
             Assert.Equal(new[] { "Docs:True", "Music:False" }, folders.Cast<DataRow>().Select(r => r["Name"] + ":" + r["IsContainsItem"]).OrderBy(s => s));
             DataRowCollection items = _dal.getAllFolderItemContent(Partition, ScanType.QuickScan).Tables[0].Rows;
             Assert.Equal(5L, Assert.Single(items.Cast<DataRow>())["ContainsItem"]);
+
+            // Each flush clears the list, so a later flush runs none of its statements again.
+            _dal.InsertIntoFolderItem(8);
+            _dal.InsertIntoFolderItem(-100);
+            _dal.updateFolderTable(-100);
+            items = _dal.getAllFolderItemContent(Partition, ScanType.QuickScan).Tables[0].Rows;
+            Assert.Equal(new[] { -100L, 5L, 8L }, items.Cast<DataRow>().Select(r => (long)r["ContainsItem"]).OrderBy(n => n));
         }
 
         [Fact]
@@ -249,6 +263,11 @@ namespace StorageDAL.Tests
             SearchReaderParams nowhere = new SearchReaderParams { FoldersToSearch = new List<Object>(), FilterType = SearchFilterType.SearchByTitle, TextToSearch = "note" };
             Assert.Empty(_dal.getPageOfFilesForFolder(nowhere).Tables[0].Rows);
             Assert.Equal(0, _dal.getItemCount(nowhere));
+
+            // A failed read is logged and returns null or 0 instead of throwing.
+            SearchReaderParams badList = new SearchReaderParams { FoldersToSearch = new List<SysFolder> { _docs }, FilterType = SearchFilterType.SearchByTitle, TextToSearch = "note" };
+            Assert.Null(_dal.getPageOfFilesForFolder(badList));
+            Assert.Equal(0, _dal.getItemCount(badList));
         }
     }
 }
