@@ -136,7 +136,6 @@ namespace StorageDAL
         /// </summary>
         public bool Insert(object instance, string p_strCompleteId)
         {
-            bool box = false;
             string insertString = null;
             if (instance is PartitionInfo)
             {
@@ -162,7 +161,7 @@ namespace StorageDAL
             {
                 commitTransaction();
             }
-            return box;
+            return false;
         }
         /// <summary>
         /// Shares _lstInsertQuery with Insert, so deletes and inserts run in the order they were
@@ -170,23 +169,22 @@ namespace StorageDAL
         /// </summary>
         public bool Delete(object instance, string p_strCompleteId)
         {
-            bool box = false;
-            string insertString = null;
+            string deleteString = null;
            if (instance is SysFile)
             {
-                insertString = GetQueryForDeleteSysFileTable(instance as SysFile);
+                deleteString = GetQueryForDeleteSysFileTable(instance as SysFile);
             }
             else if (instance is SysFolder)
             {
-                insertString = "DELETE from SysFolder where FolderNodeNumber = " + (instance as SysFolder).FolderID.FolderNodeNumber + " and Name = '" + (instance as SysFolder).Name?.Replace("'", "") + "'";
+                deleteString = "DELETE from SysFolder where FolderNodeNumber = " + (instance as SysFolder).FolderID.FolderNodeNumber + " and Name = '" + (instance as SysFolder).Name?.Replace("'", "") + "'";
             }
            
-            _lstInsertQuery.Add(insertString);
+            _lstInsertQuery.Add(deleteString);
             if (_lstInsertQuery.Count == _TransactionSize)
             {
                 commitTransaction();
             }
-            return box;
+            return false;
         }
 
         /// <summary>
@@ -861,7 +859,7 @@ namespace StorageDAL
             catch (Exception ex)
             {
                 Logger.Error(ex.StackTrace);
-                Logger.Error(ex.Message); ;
+                Logger.Error(ex.Message);
             }
             finally
             {
@@ -948,8 +946,8 @@ namespace StorageDAL
             try
             {
                
-                string insertString = "UPDATE SysFolder SET IsContainsItem = 1 where FolderNodeNumber = " + p_FolderID;
-                _lstUpdateQuery.Add(insertString);
+                string updateString = "UPDATE SysFolder SET IsContainsItem = 1 where FolderNodeNumber = " + p_FolderID;
+                _lstUpdateQuery.Add(updateString);
                 if (_lstUpdateQuery.Count == _TransactionSize)
                 {
                     Run_TransAction(_lstUpdateQuery);
