@@ -388,23 +388,23 @@ namespace StorageDAL
                 string sCreateQuerySysFile = GetQueryForCreateSysFileTable();
                 string sCreateQuerySysFolder = GetQueryForCreateSysFolderTable();
                 string sCreateQueryDataRunAttribute = GetQueryForCreateDataRunAttributeTable();
-                string sCreateQueryFolderItem = GetQueryForUpdateFolderItemCountTable();
-                string sCreateQueryDataQueryIndex = GetQueryForIndexFileTable();
+                string sCreateQueryFolderItem = GetQueryForCreateFolderItemTable();
+                string sCreateQueryFileIndex = GetQueryForIndexFileTable();
                 if (null != _sqliteConnectionInstance)
                 {
                     _sqliteConnectionInstance.Open();
-                    SQLiteCommand command1 = new SQLiteCommand(sCreateQueryPartitionInfo, _sqliteConnectionInstance);
-                    command1.ExecuteNonQuery();
-                    SQLiteCommand command2 = new SQLiteCommand(sCreateQuerySysFile, _sqliteConnectionInstance);
-                    command2.ExecuteNonQuery();
-                    SQLiteCommand command3 = new SQLiteCommand(sCreateQuerySysFolder, _sqliteConnectionInstance);
-                    command3.ExecuteNonQuery();
-                    SQLiteCommand command4 = new SQLiteCommand(sCreateQueryDataRunAttribute, _sqliteConnectionInstance);
-                    command4.ExecuteNonQuery();
-                    SQLiteCommand command5 = new SQLiteCommand(sCreateQueryFolderItem, _sqliteConnectionInstance);
-                    command5.ExecuteNonQuery();
-                    SQLiteCommand command6 = new SQLiteCommand(sCreateQueryDataQueryIndex, _sqliteConnectionInstance);
-                    command6.ExecuteNonQuery();
+                    SQLiteCommand cmdCreatePartitionInfo = new SQLiteCommand(sCreateQueryPartitionInfo, _sqliteConnectionInstance);
+                    cmdCreatePartitionInfo.ExecuteNonQuery();
+                    SQLiteCommand cmdCreateSysFile = new SQLiteCommand(sCreateQuerySysFile, _sqliteConnectionInstance);
+                    cmdCreateSysFile.ExecuteNonQuery();
+                    SQLiteCommand cmdCreateSysFolder = new SQLiteCommand(sCreateQuerySysFolder, _sqliteConnectionInstance);
+                    cmdCreateSysFolder.ExecuteNonQuery();
+                    SQLiteCommand cmdCreateDataRunAttribute = new SQLiteCommand(sCreateQueryDataRunAttribute, _sqliteConnectionInstance);
+                    cmdCreateDataRunAttribute.ExecuteNonQuery();
+                    SQLiteCommand cmdCreateFolderItem = new SQLiteCommand(sCreateQueryFolderItem, _sqliteConnectionInstance);
+                    cmdCreateFolderItem.ExecuteNonQuery();
+                    SQLiteCommand cmdCreateFileIndex = new SQLiteCommand(sCreateQueryFileIndex, _sqliteConnectionInstance);
+                    cmdCreateFileIndex.ExecuteNonQuery();
                 }
             }
             catch (Exception ex)
@@ -569,7 +569,7 @@ namespace StorageDAL
         /// <summary>
         /// FolderItem holds one folder node number per row, written by InsertIntoFolderItem.
         /// </summary>
-        private string GetQueryForUpdateFolderItemCountTable()
+        private string GetQueryForCreateFolderItemTable()
         {
             return "CREATE TABLE FolderItem(ContainsItem BIGINT)";
         }
