@@ -454,7 +454,7 @@ namespace StorageDAL
             string strShortName = null;
             // A fresh GUID per row becomes CompleteId. It is the only key joining a SysFile row to
             // its DataRunAttribute rows.
-            string strCompliteId = Guid.NewGuid().ToString();
+            string strCompleteId = Guid.NewGuid().ToString();
             // A null ReaderStream is written back to the object as -1, so the caller's instance
             // changes too.
             if(currentFile.ReaderStream==null)
@@ -501,17 +501,17 @@ namespace StorageDAL
                         // The runs are queued before the file's own row. If a run fills the batch,
                         // the runs can be committed in an earlier transaction than the SysFile
                         // row.
-                        Insert(dataRunAttributeList[i], strCompliteId);
+                        Insert(dataRunAttributeList[i], strCompleteId);
 
                 }
                 // DataRunAttributeStartIndex is the first run's Index, so the list must hold at
                 // least one element. SizeOnDisk is stored in whole KiB, truncated: 4095 bytes
                 // gives 3 and 5000 gives 4.
-                return "INSERT INTO SysFile(ActualSize,Attributes,Created,IsDeleted,FileNodeNumber,ParentFolderNodeNumber,PartitionID,ReaderID,FolderPath,IsDataResident,LastAccess,Modified,Name,DataRunAttributeStartIndex,ShortName,SizeOnDisk,ReaderStream,CompleteId) VALUES(" + currentFile.ActualSize + "," + currentFile.Attributes + ",'" + currentFile.Created.ToString("yyyy-MM-dd HH:mm:ss") + "'," + ((currentFile.Deleted) ? 1 : 0) + "," + currentFile.FileID.FileNodeNumber + "," + currentFile.FileID.ParentFolderID.FolderNodeNumber + "," + currentFile.FileID.ParentFolderID.PartitionID.PartitionIdOrOffset + ",'" + EscapeLiteral(currentFile.FileID.ParentFolderID.PartitionID.ReaderId) + "','" + strFolderPath + "'," + ((currentFile.IsDataResident) ? 1 : 0) + ",'" + currentFile.LastAccess.ToString("yyyy-MM-dd HH:mm:ss") + "','" + currentFile.Modified.ToString("yyyy-MM-dd HH:mm:ss") + "','" + strName + "','" + dataRunAttributeList[0].Index + "','" + strShortName + "'," + (int)(currentFile.SizeOnDisk/1024) + "," + currentFile.ReaderStream + ",'" + strCompliteId + "')";
+                return "INSERT INTO SysFile(ActualSize,Attributes,Created,IsDeleted,FileNodeNumber,ParentFolderNodeNumber,PartitionID,ReaderID,FolderPath,IsDataResident,LastAccess,Modified,Name,DataRunAttributeStartIndex,ShortName,SizeOnDisk,ReaderStream,CompleteId) VALUES(" + currentFile.ActualSize + "," + currentFile.Attributes + ",'" + currentFile.Created.ToString("yyyy-MM-dd HH:mm:ss") + "'," + ((currentFile.Deleted) ? 1 : 0) + "," + currentFile.FileID.FileNodeNumber + "," + currentFile.FileID.ParentFolderID.FolderNodeNumber + "," + currentFile.FileID.ParentFolderID.PartitionID.PartitionIdOrOffset + ",'" + EscapeLiteral(currentFile.FileID.ParentFolderID.PartitionID.ReaderId) + "','" + strFolderPath + "'," + ((currentFile.IsDataResident) ? 1 : 0) + ",'" + currentFile.LastAccess.ToString("yyyy-MM-dd HH:mm:ss") + "','" + currentFile.Modified.ToString("yyyy-MM-dd HH:mm:ss") + "','" + strName + "','" + dataRunAttributeList[0].Index + "','" + strShortName + "'," + (int)(currentFile.SizeOnDisk/1024) + "," + currentFile.ReaderStream + ",'" + strCompleteId + "')";
             }
             // Resident files, or files whose VMReaderStream is not a run list, store the escaped
             // text of VMReaderStream in DataRunAttributeStartIndex.
-            return "INSERT INTO SysFile(ActualSize,Attributes,Created,IsDeleted,FileNodeNumber,ParentFolderNodeNumber,PartitionID,ReaderID,FolderPath,IsDataResident,LastAccess,Modified,Name,DataRunAttributeStartIndex,ShortName,SizeOnDisk,ReaderStream,CompleteId) VALUES(" + currentFile.ActualSize + "," + currentFile.Attributes + ",'" + currentFile.Created.ToString("yyyy-MM-dd HH:mm:ss") + "'," + ((currentFile.Deleted) ? 1 : 0) + "," + currentFile.FileID.FileNodeNumber + "," + currentFile.FileID.ParentFolderID.FolderNodeNumber + "," + currentFile.FileID.ParentFolderID.PartitionID.PartitionIdOrOffset + ",'" + EscapeLiteral(currentFile.FileID.ParentFolderID.PartitionID.ReaderId) + "','" + strFolderPath + "'," + ((currentFile.IsDataResident) ? 1 : 0) + ",'" + currentFile.LastAccess.ToString("yyyy-MM-dd HH:mm:ss") + "','" + currentFile.Modified.ToString("yyyy-MM-dd HH:mm:ss") + "','" + strName + "','" + EscapeLiteral(currentFile.VMReaderStream) + "','" + strShortName + "'," + (int)(currentFile.SizeOnDisk / 1024) + "," + currentFile.ReaderStream + ",'" + strCompliteId + "')";
+            return "INSERT INTO SysFile(ActualSize,Attributes,Created,IsDeleted,FileNodeNumber,ParentFolderNodeNumber,PartitionID,ReaderID,FolderPath,IsDataResident,LastAccess,Modified,Name,DataRunAttributeStartIndex,ShortName,SizeOnDisk,ReaderStream,CompleteId) VALUES(" + currentFile.ActualSize + "," + currentFile.Attributes + ",'" + currentFile.Created.ToString("yyyy-MM-dd HH:mm:ss") + "'," + ((currentFile.Deleted) ? 1 : 0) + "," + currentFile.FileID.FileNodeNumber + "," + currentFile.FileID.ParentFolderID.FolderNodeNumber + "," + currentFile.FileID.ParentFolderID.PartitionID.PartitionIdOrOffset + ",'" + EscapeLiteral(currentFile.FileID.ParentFolderID.PartitionID.ReaderId) + "','" + strFolderPath + "'," + ((currentFile.IsDataResident) ? 1 : 0) + ",'" + currentFile.LastAccess.ToString("yyyy-MM-dd HH:mm:ss") + "','" + currentFile.Modified.ToString("yyyy-MM-dd HH:mm:ss") + "','" + strName + "','" + EscapeLiteral(currentFile.VMReaderStream) + "','" + strShortName + "'," + (int)(currentFile.SizeOnDisk / 1024) + "," + currentFile.ReaderStream + ",'" + strCompleteId + "')";
         }
 
         /// <summary>
