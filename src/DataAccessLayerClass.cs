@@ -1054,13 +1054,13 @@ namespace StorageDAL
                     objConnection.Open();
                 // FoldersToSearch must be a List<Object> holding SysFolder items. An empty list
                 // gives "IN (  )", which SQLite accepts and which matches no rows.
-                String lstFolders = getFoldersCommaSeperated((List<Object>)p_ObjSearch.FoldersToSearch);
+                String strFolders = getFoldersCommaSeperated((List<Object>)p_ObjSearch.FoldersToSearch);
                 if (SearchFilterType.SearchByTitle == p_ObjSearch.FilterType)
                 {
                     // The search text is trimmed and bound as a parameter. LIKE with % on both
                     // sides matches a substring, ignoring ASCII case only.
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND Name LIKE '%' || @TextToSearch || '%' LIMIT " + lowerPageBoundary + "," + rowsPerPage;
+                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND Name LIKE '%' || @TextToSearch || '%' LIMIT " + lowerPageBoundary + "," + rowsPerPage;
                 }
                 else if ( SearchFilterType.SearchByCreated == p_ObjSearch.FilterType)
                 {
@@ -1068,17 +1068,17 @@ namespace StorageDAL
                      // The range is half-open: From inclusive, To exclusive. Comparing text works
                      // because yyyy-MM-dd HH:mm:ss sorts in time order. Example: From 2020-01-01
                      // 00:00:00 and To 2020-01-02 00:00:00 cover exactly one day.
-                     searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND Created >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Created < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%' LIMIT " + lowerPageBoundary + "," + rowsPerPage;
+                     searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND Created >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Created < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%' LIMIT " + lowerPageBoundary + "," + rowsPerPage;
                 }
                 else if (SearchFilterType.SearchByLastAccessed == p_ObjSearch.FilterType)
                 {
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND LastAccess >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND LastAccess < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%' LIMIT " + lowerPageBoundary + "," + rowsPerPage;
+                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND LastAccess >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND LastAccess < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%' LIMIT " + lowerPageBoundary + "," + rowsPerPage;
                 }
                 else if (SearchFilterType.SearchByModified == p_ObjSearch.FilterType)
                 {
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                     searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND Modified >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Modified < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%' LIMIT " + lowerPageBoundary + "," + rowsPerPage;
+                     searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND Modified >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Modified < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%' LIMIT " + lowerPageBoundary + "," + rowsPerPage;
                 }
                 cmdSelect = new SQLiteCommand(searchQuery, objConnection);
                 cmdSelect.Parameters.AddWithValue("@TextToSearch", strTextToSearch ?? string.Empty);
@@ -1115,26 +1115,26 @@ namespace StorageDAL
                 objConnection = _sqliteConnectionInstance;
                 if (ConnectionState.Open != objConnection.State)
                     objConnection.Open();
-                String lstFolders = getFoldersCommaSeperated((List<Object>)p_ObjSearch.FoldersToSearch);
+                String strFolders = getFoldersCommaSeperated((List<Object>)p_ObjSearch.FoldersToSearch);
                 if (SearchFilterType.SearchByTitle == p_ObjSearch.FilterType)
                 {
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND Name LIKE '%' || @TextToSearch || '%' ORDER BY " + QuoteIdentifier(p_strColName) + " COLLATE NOCASE " + GetSortDirection(strOrder) + " LIMIT " + lowerPageBoundary + "," + rowsPerPage;
+                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND Name LIKE '%' || @TextToSearch || '%' ORDER BY " + QuoteIdentifier(p_strColName) + " COLLATE NOCASE " + GetSortDirection(strOrder) + " LIMIT " + lowerPageBoundary + "," + rowsPerPage;
                 }
                 else if (SearchFilterType.SearchByCreated == p_ObjSearch.FilterType)
                 {
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND Created >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Created < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%' ORDER BY " + QuoteIdentifier(p_strColName) + " COLLATE NOCASE " + GetSortDirection(strOrder) + " LIMIT " + lowerPageBoundary + "," + rowsPerPage;
+                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND Created >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Created < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%' ORDER BY " + QuoteIdentifier(p_strColName) + " COLLATE NOCASE " + GetSortDirection(strOrder) + " LIMIT " + lowerPageBoundary + "," + rowsPerPage;
                 }
                 else if (SearchFilterType.SearchByLastAccessed == p_ObjSearch.FilterType)
                 {
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND LastAccess >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND LastAccess < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%' ORDER BY " + QuoteIdentifier(p_strColName) + " COLLATE NOCASE " + GetSortDirection(strOrder) + " LIMIT " + lowerPageBoundary + "," + rowsPerPage;
+                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND LastAccess >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND LastAccess < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%' ORDER BY " + QuoteIdentifier(p_strColName) + " COLLATE NOCASE " + GetSortDirection(strOrder) + " LIMIT " + lowerPageBoundary + "," + rowsPerPage;
                 }
                 else if (SearchFilterType.SearchByModified == p_ObjSearch.FilterType)
                 {
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND Modified >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Modified < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%' ORDER BY " + QuoteIdentifier(p_strColName) + " COLLATE NOCASE " + GetSortDirection(strOrder) + " LIMIT " + lowerPageBoundary + "," + rowsPerPage;
+                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND Modified >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Modified < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%' ORDER BY " + QuoteIdentifier(p_strColName) + " COLLATE NOCASE " + GetSortDirection(strOrder) + " LIMIT " + lowerPageBoundary + "," + rowsPerPage;
                 }
                 cmdSelect = new SQLiteCommand(searchQuery, objConnection);
                 cmdSelect.Parameters.AddWithValue("@TextToSearch", strTextToSearch ?? string.Empty);
@@ -1173,26 +1173,26 @@ namespace StorageDAL
                 objConnection = _sqliteConnectionInstance;
                 if (ConnectionState.Open != objConnection.State)
                     objConnection.Open();
-                String lstFolders= getFoldersCommaSeperated((List<Object>)p_ObjSearch.FoldersToSearch);
+                String strFolders= getFoldersCommaSeperated((List<Object>)p_ObjSearch.FoldersToSearch);
                 if ( SearchFilterType.SearchByTitle == p_ObjSearch.FilterType)
                 {
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                     searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND Name LIKE '%' || @TextToSearch || '%'";
+                     searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND Name LIKE '%' || @TextToSearch || '%'";
                 }
                 else if (SearchFilterType.SearchByCreated == p_ObjSearch.FilterType)
                 {
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND Created >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Created < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%'";
+                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND Created >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Created < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%'";
                 }
                 else if (SearchFilterType.SearchByLastAccessed == p_ObjSearch.FilterType)
                 {
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND LastAccess >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND LastAccess < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%'";
+                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND LastAccess >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND LastAccess < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%'";
                 }
                 else if (SearchFilterType.SearchByModified == p_ObjSearch.FilterType)
                 {
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND Modified >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Modified < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%'";
+                    searchQuery = "select * from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND Modified >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Modified < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%'";
                 }
                 cmdSelect = new SQLiteCommand(searchQuery, objConnection);
                 cmdSelect.Parameters.AddWithValue("@TextToSearch", strTextToSearch ?? string.Empty);
@@ -1224,13 +1224,13 @@ namespace StorageDAL
         private String getFoldersCommaSeperated(List<Object> list)
         {
 
-            String lstReturn = null;
+            String strReturn = null;
             char[] charsToTrim = { ','};
             try
             {
                 foreach (SysFolder fol in list)
                 {
-                    lstReturn = lstReturn + fol.FolderID.FolderNodeNumber.ToString() + ",";
+                    strReturn = strReturn + fol.FolderID.FolderNodeNumber.ToString() + ",";
                 }
             }
             catch (Exception ex)
@@ -1238,7 +1238,7 @@ namespace StorageDAL
                 Logger.Error(ex.StackTrace);
                 Logger.Error(ex.Message);
             }
-            return (lstReturn ?? string.Empty).TrimEnd(charsToTrim);
+            return (strReturn ?? string.Empty).TrimEnd(charsToTrim);
         }
 
         /// <summary>
@@ -1258,27 +1258,27 @@ namespace StorageDAL
                 objConnection = _sqliteConnectionInstance;
                 if (ConnectionState.Open != objConnection.State)
                     objConnection.Open();
-                String lstFolders = getFoldersCommaSeperated((List<Object>)p_ObjSearch.FoldersToSearch);
+                String strFolders = getFoldersCommaSeperated((List<Object>)p_ObjSearch.FoldersToSearch);
 
                 if (SearchFilterType.SearchByTitle == p_ObjSearch.FilterType)
                 {
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                    searchQuery = "select count(CompleteId) from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND Name LIKE '%' || @TextToSearch || '%'";
+                    searchQuery = "select count(CompleteId) from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND Name LIKE '%' || @TextToSearch || '%'";
                 }
                 else if (SearchFilterType.SearchByCreated == p_ObjSearch.FilterType)
                 {
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                    searchQuery = "select count(CompleteId) from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND Created >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Created < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%'";
+                    searchQuery = "select count(CompleteId) from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND Created >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Created < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%'";
                 }
                 else if (SearchFilterType.SearchByLastAccessed == p_ObjSearch.FilterType)
                 {
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                    searchQuery = "select count(CompleteId) from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND LastAccess >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND LastAccess < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%'";
+                    searchQuery = "select count(CompleteId) from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND LastAccess >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND LastAccess < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%'";
                 }
                 else if (SearchFilterType.SearchByModified == p_ObjSearch.FilterType)
                 {
                     strTextToSearch = p_ObjSearch.TextToSearch.TrimStart().TrimEnd();
-                    searchQuery = "select count(CompleteId) from SysFile where ParentFolderNodeNumber IN ( " + lstFolders + " ) AND Modified >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Modified < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%'";
+                    searchQuery = "select count(CompleteId) from SysFile where ParentFolderNodeNumber IN ( " + strFolders + " ) AND Modified >= '" + p_ObjSearch.From.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Modified < '" + p_ObjSearch.To.ToString("yyyy-MM-dd HH:mm:ss") + "' AND Name LIKE '%' || @TextToSearch || '%'";
                 }
                     // searchQuery stays null if FilterType matches none of the four branches.
                     cmdCount = new SQLiteCommand(searchQuery, objConnection);
