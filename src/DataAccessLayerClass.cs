@@ -578,7 +578,7 @@ namespace StorageDAL
 
         string GetQueryForInsertDataRunAttributeTable(DataRunAttribute dataRunAttribute, string p_strCompleteId)
         {
-            return "INSERT INTO DataRunAttribute(StartIndex,LogicalVCNOffsetInCluster,VCNOffset,LogicalClusterLength,ClusterLength,PreviousIndex,NextIndex,OffsetRealtiveToPreviousOperation,CompleteId) VALUES(" + dataRunAttribute.Index + "," + dataRunAttribute.LogicalVCNOffsetInCluster + "," + dataRunAttribute.VCNOffset + "," + dataRunAttribute.LogicalClusterLength + "," + dataRunAttribute.ClusterLength + "," + dataRunAttribute.PreviousIndex + "," + (dataRunAttribute.NextIndex) + "," + ((int)dataRunAttribute.OffsetRealtiveToPreviousOperation) + ",'" + p_strCompleteId + "')";
+            return "INSERT INTO DataRunAttribute(StartIndex,LogicalVCNOffsetInCluster,VCNOffset,LogicalClusterLength,ClusterLength,PreviousIndex,NextIndex,OffsetRealtiveToPreviousOperation,CompleteId) VALUES(" + dataRunAttribute.Index + "," + dataRunAttribute.LogicalVCNOffsetInCluster + "," + dataRunAttribute.VCNOffset + "," + dataRunAttribute.LogicalClusterLength + "," + dataRunAttribute.ClusterLength + "," + dataRunAttribute.PreviousIndex + "," + (dataRunAttribute.NextIndex) + "," + dataRunAttribute.OffsetRealtiveToPreviousOperation + ",'" + p_strCompleteId + "')";
         }
 
         /// <summary>
